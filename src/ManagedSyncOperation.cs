@@ -198,9 +198,10 @@ namespace ManagedSync
                 ExecutedCommand processingCommand = null;
 
                 Queue<string> outputQueue = new Queue<string>();
+                bool outputEnded = false;
 
                 // This handler runs on a thread-pool thread, so the queue is guarded by the lock.
-                // A null Data marks the end of the stream and is dropped.
+                // A null Data marks the end of the stream and sets outputEnded.
                 _process.OutputDataReceived += new DataReceivedEventHandler((object process, DataReceivedEventArgs args) =>
                 {
                     // Make sure we aren't locked on the queue
@@ -212,16 +213,20 @@ namespace ManagedSync
                         {
                             outputQueue.Enqueue(args.Data);
                         }
+                        else
+                        {
+                            outputEnded = true;
+                        }
                     }
                 });
                 _process.BeginOutputReadLine();
 
-                // Keep looping while p4 runs or lines remain queued, so output that arrives just
-                // before exit is still parsed.
-                while (outputQueue.Count > 0 | !_process.HasExited)
+                // Keep looping until p4's output has ended and no lines remain queued, so output
+                // that is read after p4 exits is still parsed.
+                while (outputQueue.Count > 0 | !outputEnded)
                 {
-                    // Cancellation only kills p4. The loop then drains what was already queued and
-                    // ends normally.
+                    // Cancellation only kills p4, which ends its output. The loop then drains what
+                    // was queued and ends normally.
                     if (_backgroundWorker.CancellationPending && !_process.HasExited)
                         _process.Kill();
 
