@@ -29,12 +29,13 @@ namespace ManagedSync
             // Auto centre this window once it's loaded
             this.Loaded += new RoutedEventHandler(loaded);
 
-            // Arguments are rejoined with a space after each, so an argument containing spaces
-            // loses its boundaries and the string ends with a trailing space.
+            // Arguments are rejoined with a space after each; one containing spaces is quoted so
+            // that it stays one argument.
             StringBuilder commandLineArguments = new StringBuilder();
             foreach (String CommandLineArg in App.CommandLineArguments)
             {
-                commandLineArguments.Append(CommandLineArg);
+                commandLineArguments.Append(
+                    CommandLineArg.Contains(" ") ? "\"" + CommandLineArg + "\"" : CommandLineArg);
                 commandLineArguments.Append(" ");
             }
 

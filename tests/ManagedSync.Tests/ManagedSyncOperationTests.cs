@@ -87,6 +87,16 @@ namespace ManagedSync.Tests
         }
 
         [Fact]
+        public void ArgumentWithSpacesStaysOneArgument()
+        {
+            WriteDepotFile("my art/file.txt", "file");
+
+            ManagedSyncOperation operation = Run(false, "//depot/my art/...");
+
+            Assert.Equal("//depot/my art/file.txt", operation.ExecutedCommandList.Single().DepotFilePath);
+        }
+
+        [Fact]
         public void FileThatCannotBeWrittenFails()
         {
             WriteDepotFile("good.txt", "good");
@@ -134,7 +144,8 @@ namespace ManagedSync.Tests
         /// </summary>
         private ManagedSyncOperation Run(bool cancel, params String[] args)
         {
-            ManagedSyncOperation operation = new ManagedSyncOperation(String.Concat(args.Select(a => a + " ")));
+            ManagedSyncOperation operation = new ManagedSyncOperation(
+                String.Concat(args.Select(a => (a.Contains(" ") ? "\"" + a + "\"" : a) + " ")));
             bool completed = false;
             operation.Completed += (sender, e) => completed = true;
 
