@@ -281,9 +281,7 @@ namespace ManagedSync
                             }
                             else if (processResult.StartsWith("info1: fileSize "))
                             {
-                                // uint.Parse throws OverflowException for sizes above
-                                // uint.MaxValue (about 4 GiB), which ends the worker.
-                                processingCommand.Size = uint.Parse(processResult.Replace("info1: fileSize ", ""));
+                                processingCommand.Size = ulong.Parse(processResult.Replace("info1: fileSize ", ""));
                             }
                             else if (processResult.StartsWith("error:"))
                             {

@@ -26,7 +26,7 @@ namespace ManagedSync
         public ExecutedCommandAction Action { get;  set; }
         public ExecutedCommandStatus Status { get;  set; }
         public String StatusMessage { get; set; }
-        public uint Size { get; set; }
+        public ulong Size { get; set; }
         public DateTime StartTime { get; private set; }
         /// <summary>
         /// EndTime stays default until SetCompleted or SetFailed is called.

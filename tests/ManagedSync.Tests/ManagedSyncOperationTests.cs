@@ -97,6 +97,20 @@ namespace ManagedSync.Tests
         }
 
         [Fact]
+        public void FileOverFourGiBIsCounted()
+        {
+            using (FileStream stream = File.Create(Path.Combine(_depot, "huge.bin")))
+            {
+                stream.SetLength(5L << 30);
+            }
+
+            ManagedSyncOperation operation = Run(false, "//depot/...");
+
+            Assert.Equal(5UL << 30, operation.ExecutedCommandList.Single().Size);
+            Assert.Equal(5UL << 30, operation.CurrentFileAddSizeInBytes);
+        }
+
+        [Fact]
         public void FileThatCannotBeWrittenFails()
         {
             WriteDepotFile("good.txt", "good");
