@@ -408,14 +408,15 @@ namespace ManagedSync
         }
 
         /// <summary>
-        /// Runs on the UI thread and reports "Complete" whether the run finished, was cancelled or
-        /// threw.
+        /// Runs on the UI thread and reports "Complete" whether the run finished or was cancelled,
+        /// and the error when it threw.
         /// </summary>
         private void _backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             EndTime = DateTime.Now;
 
-            RemainingTimeString = "Complete";
+            RemainingTimeString = e.Error == null ? "Complete" : "Failed: " + e.Error.Message;
+            RaisePropertyChanged("RemainingTimeString");
 
             RaiseCompleted();
         }

@@ -148,6 +148,24 @@ namespace ManagedSync.Tests
             Assert.Equal("Complete", operation.RemainingTimeString);
         }
 
+        [Fact]
+        public void RunThatThrowsReportsTheFailure()
+        {
+            String path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", _workspace);
+            ManagedSyncOperation operation;
+            try
+            {
+                operation = Run(false, "//depot/...");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+
+            Assert.StartsWith("Failed: ", operation.RemainingTimeString);
+        }
+
         #endregion
 
         #region Helpers
