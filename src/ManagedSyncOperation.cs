@@ -222,8 +222,9 @@ namespace ManagedSync
                 _process.BeginOutputReadLine();
 
                 // Keep looping until p4's output has ended and no lines remain queued, so output
-                // that is read after p4 exits is still parsed.
-                while (outputQueue.Count > 0 | !outputEnded)
+                // that is read after p4 exits is still parsed. The end is read before the count, so
+                // a last line queued between the two reads is not missed.
+                while (!outputEnded | outputQueue.Count > 0)
                 {
                     // Cancellation only kills p4, which ends its output. The loop then drains what
                     // was queued and ends normally.
