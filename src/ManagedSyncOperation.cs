@@ -193,7 +193,7 @@ namespace ManagedSync
                 WindowStyle = ProcessWindowStyle.Hidden
             }))
             {
-                _process.PriorityClass = ProcessPriorityClass.RealTime;
+                _process.PriorityClass = ProcessPriorityClass.High;
 
                 ExecutedCommand processingCommand = null;
 
