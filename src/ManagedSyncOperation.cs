@@ -444,7 +444,7 @@ namespace ManagedSync
         /// <summary>
         /// Starting with an empty delegate lets both events be raised without a null check.
         /// </summary>
-        public event PropertyChangedEventHandler PropertyChanged = (param0, param1) => { };
+        public event PropertyChangedEventHandler PropertyChanged = (sender, e) => { };
 
 
         private void RaisePropertyChanged(params String[] PropertyNames)
@@ -457,7 +457,7 @@ namespace ManagedSync
 
         #region Event Completed
 
-        public event EventHandler Completed = (param0, param1) => { };
+        public event EventHandler Completed = (sender, e) => { };
 
         private void RaiseCompleted()
         {
