@@ -131,7 +131,7 @@ namespace ManagedSync
 
             IConfig config = ConfigFactory.CreateConfig();
 
-            using (System.Diagnostics.Process _process = Process.Start(new ProcessStartInfo
+            using (Process _process = Process.Start(new ProcessStartInfo
             {
                 WorkingDirectory = config.Project.Root,
                 FileName = "p4",
