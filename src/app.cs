@@ -28,8 +28,7 @@ namespace ManagedSync
 
         protected override System.Windows.Window CreateMainWindow()
         {
-            System.Windows.Window window = new MainWindow();
-            return window;
+            return new MainWindow();
         }
 
         [STAThread]
